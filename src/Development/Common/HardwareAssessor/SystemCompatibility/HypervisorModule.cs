@@ -12,8 +12,6 @@ using Google.Draroro.Service.RuntimeSettings;
 using Google.Draroro.Service.SystemCompatibility;
 using Google.Draroro.Service.Util;
 using Google.Draroro.Utils;
-using Google.Draroro.Utils.Lock;
-using Google.Draroro.Utils.Logging;
 using Google.Draroro.Utils.SystemNative;
 using Google.Play.Games.DataStore;
 using Google.Play.Games.DriverUtils;

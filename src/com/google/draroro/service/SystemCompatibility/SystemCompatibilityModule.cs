@@ -17,13 +17,13 @@ using Google.Play.Games.Logging;
 using Google.Play.Games.Service.BattlestarEnvironment.API;
 using Google.Draroro.Utils;
 using Microsoft.Win32;
-using Google.Draroro.Utils.Lock;
 using Google.Play.Games.Metrics;
 using Google.Play.Games.Observables;
 using Google.Play.Games.Service.Resources;
 using Google.Protobuf;
 using SystemIncompatibilityReason = Google.Draroro.Service.SystemCompatibility.SystemIncompatibilityReasonWrapper.Types.SystemIncompatibilityReason;
 using SystemCompatibilityAnalysisStartOrigin = Google.Draroro.Service.SystemCompatibility.ISystemCompatibilityModule.SystemCompatibilityAnalysisStartOrigin;
+using HypervisorType = Google.Play.Games.Metrics.HypervisorType;
 
 namespace Google.Draroro.Service.SystemCompatibility {
     public class SystemCompatibilityModule : Module<Scoping.BssStages.Runnable>, ISystemCompatibilityModule, ISystemCompatibilityController {
@@ -646,7 +646,7 @@ namespace Google.Draroro.Service.SystemCompatibility {
             };
 
             DialogOutcome outcome = await _dialogService.ShowThemedDialogAsync(dialogModel, CancellationToken.None);
-            if (outcome != DialogOutcome.PrimaryAction) {
+            if (outcome != DialogOutcome.Primary) {
                 _log.Info($"User declined offer to restart");
                 _analysisLoggingTask = assessmentAndLoggingDetails.LogCompatibilityEventAsync(
                     _analysisLoggingTask,

@@ -1,0 +1,10 @@
+namespace Google.Draroro.Service
+{
+    /// <summary>
+    /// Why the service exits.
+    /// </summary>
+    public enum ServiceExitReason
+    {
+        ExitAndRestart
+    }
+}

@@ -1,0 +1,7 @@
+namespace Google.Play.Games.HardwareAssessor
+{
+    public class HardwareTierAssessment
+    {
+        public Tier MachineTier { get; init; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Google.Play.Games.HardwareAssessor
+{
+    public enum HypervisorType
+    {
+        NoHypervisor,
+        Whpx,
+        Ghaxm
+    }
+}

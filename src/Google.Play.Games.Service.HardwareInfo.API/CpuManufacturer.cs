@@ -1,0 +1,9 @@
+namespace Google.Play.Games.Service.HardwareInfo.API
+{
+    public enum CpuManufacturer
+    {
+        Unknown,
+        Intel,
+        Amd
+    }
+}

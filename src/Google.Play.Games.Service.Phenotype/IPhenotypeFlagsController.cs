@@ -1,0 +1,7 @@
+namespace Google.Play.Games.Service.Phenotype
+{
+    public interface IPhenotypeFlagsController
+    {
+        PhenotypeFlags Flags { get; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Google.Play.Games.Service.Phenotype
+{
+    public class PhenotypeFlags
+    {
+        public OnboardingFeatureFlags OnboardingFeature { get; init; } = new OnboardingFeatureFlags();
+    }
+}

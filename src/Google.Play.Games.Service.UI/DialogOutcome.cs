@@ -1,0 +1,9 @@
+namespace Google.Play.Games.Service.UI
+{
+    public enum DialogOutcome
+    {
+        Primary,
+        Secondary,
+        Dismissed
+    }
+}
