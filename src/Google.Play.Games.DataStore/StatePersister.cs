@@ -20,7 +20,7 @@ namespace Google.Play.Games.DataStore
                 });
             }
 
-            await foreach (T changed in state.AllChangesAsync(ct))
+            await foreach (T changed in state.AllChangesAsync(ct).ConfigureAwait(false))
             {
                 dataStore.Write(key, changed.ToByteArray());
             }

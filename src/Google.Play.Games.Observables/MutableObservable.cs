@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Channels;
+using System.Threading.Tasks;
 using Google.Play.Games.Logging;
 
 namespace Google.Play.Games.Observables
@@ -77,7 +78,8 @@ namespace Google.Play.Games.Observables
         public async IAsyncEnumerable<T> AllChangesAsync(
             [EnumeratorCancellation] CancellationToken ct)
         {
-            // Synchronous continuations let a follower see a commit before Commit returns.
+            // Synchronous continuations, on no captured context, let a follower see a commit
+            // before Commit returns.
             var follower = Channel.CreateUnbounded<T>(
                 new UnboundedChannelOptions { SingleReader = true, AllowSynchronousContinuations = true });
             lock (_lock)
@@ -92,7 +94,7 @@ namespace Google.Play.Games.Observables
 
             try
             {
-                await foreach (T value in follower.Reader.ReadAllAsync(ct))
+                await foreach (T value in follower.Reader.ReadAllAsync(ct).ConfigureAwait(false))
                 {
                     yield return value;
                 }
