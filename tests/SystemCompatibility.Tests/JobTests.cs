@@ -86,20 +86,24 @@ namespace Google.Draroro.Tests
         }
 
         [Theory]
-        [InlineData(null, "1\n", "HypervisorRequiresRestart")]
-        [InlineData("3", "1\n2\n2\n", "UserReceivedErrorDialog")]
-        public async Task EnableHypervisor_RunsInstallHypervisor(string exitCode, string input, string expected)
+        [InlineData("", null, "1\n", "HypervisorRequiresRestart", "S_WINDOWS_HYPERVISOR_ENABLEMENT_SUCCESS")]
+        [InlineData("", "3", "1\n2\n2\n", "UserReceivedErrorDialog", "S_WINDOWS_HYPERVISOR_ENABLEMENT_FAILURE")]
+        [InlineData("drivers={};onboardingFeature.enableHaxmOnboarding=true", null, "1\n", "None",
+            "S_GHAXM_ENABLEMENT_SUCCESS")]
+        public async Task EnableHypervisor_RunsInstallHypervisor(string changes, string exitCode, string input,
+            string expected, string recorded)
         {
-            var test = new TestService();
+            var test = new TestService().Set(changes);
             string output = await TestService.WithEnvironmentAsync(
                 "INSTALL_HYPERVISOR_EXIT_CODE", exitCode, () => test.RunAsync(input));
 
-            Assert.Contains($"Result: {expected}", output);
-            Assert.Contains("S_WINDOWS_HYPERVISOR_ENABLEMENT_ATTEMPTED", test.Recorded);
+            Assert.Contains($"Result: {expected}\n", output);
+            Assert.Contains(recorded, test.Recorded);
         }
 
         [Theory]
         [InlineData("2\n", false, "DENY_REBOOT")]
+        [InlineData("", false, "DENY_REBOOT")]
         [InlineData("1\n", true, "ACCEPT_REBOOT")]
         public async Task Restart_ExitsOnlyWhenAccepted(string answer, bool exits, string recorded)
         {
