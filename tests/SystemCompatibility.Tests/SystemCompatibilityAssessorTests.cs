@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 using Google.Draroro.Service.SystemCompatibility;
 using Google.Draroro.Stubs;
 using Google.Play.Games.HardwareAssessor;
@@ -59,12 +60,12 @@ namespace Google.Draroro.Tests
         [InlineData(4, 8192, Tier.T1)]
         [InlineData(6, 12288, Tier.T2)]
         [InlineData(8, 16384, Tier.T3)]
-        public void HardwareTier_RanksCoresAndRam(int cores, long ramMb, Tier expected)
+        public async Task HardwareTier_RanksCoresAndRam(int cores, long ramMb, Tier expected)
         {
             Machine machine = new TestService().Set($"systemSpec.physicalCores={cores};systemSpec.ramMb={ramMb}")
                 .LoadMachine();
 
-            Assert.Equal(expected, new HardwareTierProvider(machine).HardwareTierAssessmentTask.Result.MachineTier);
+            Assert.Equal(expected, (await new HardwareTierProvider(machine).HardwareTierAssessmentTask).MachineTier);
         }
 
         private static SystemCompatibilityAssessment Assess(string changes)
