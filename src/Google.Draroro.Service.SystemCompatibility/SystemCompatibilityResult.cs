@@ -50,11 +50,13 @@ namespace Google.Draroro.Service.SystemCompatibility
             IncompatibilityReason == SystemIncompatibilityReason.HypervisorRequiresRestart;
 
         /// <summary>
-        /// Whether turning on a hypervisor would make the system compatible.
+        /// Whether turning on a hypervisor would make the system compatible; a result with a message
+        /// for the user is a final answer.
         /// </summary>
         public bool RequestsEnableHypervisor() =>
-            IncompatibilityReason == SystemIncompatibilityReason.HypervisorUnavailable ||
-            IncompatibilityReason == SystemIncompatibilityReason.VirtualizationHighRisk;
+            Message == null &&
+            (IncompatibilityReason == SystemIncompatibilityReason.HypervisorUnavailable ||
+                IncompatibilityReason == SystemIncompatibilityReason.VirtualizationHighRisk);
 
         /// <summary>
         /// Whether virtualization is off but can be turned on in the BIOS.

@@ -65,8 +65,9 @@ namespace Google.Draroro.Service
             {
                 hypervisorController.SetGhaxmExitCodeBeforeGamePlayed(long.Parse(ghaxmExitCode));
                 await controller.SetGhaxmIncompatibleAsync();
-                Print(output, "After GHAXM failed",
-                    service.SystemCompatibility.ObservableSystemCompatibilityState.GetCurrentState());
+                result = service.SystemCompatibility.ObservableSystemCompatibilityState.GetCurrentState();
+                Print(output, "After GHAXM failed", result);
+                exitCode = result.IsSuccessful() ? 0 : 1;
             }
 
             if (options.ContainsKey("--game-launched"))

@@ -142,11 +142,12 @@ namespace Google.Draroro.Tests
         [Fact]
         public async Task GhaxmReportedIncompatible_ChecksAgainWithoutGhaxm()
         {
-            string output = await new TestService().Set("onboardingFeature.enableHaxmOnboarding=true")
-                .RunAsync("", "--ghaxm-failed", "5");
+            var test = new TestService().Set("onboardingFeature.enableHaxmOnboarding=true");
+            string output = await test.RunAsync("", "--ghaxm-failed", "5");
 
             Assert.Contains("Result: None", output);
             Assert.Contains("After GHAXM failed: HypervisorUnavailable", output);
+            Assert.Equal(1, test.ExitCode);
         }
 
         [Fact]

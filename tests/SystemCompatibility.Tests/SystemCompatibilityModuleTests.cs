@@ -62,6 +62,7 @@ namespace Google.Draroro.Tests
             SystemCompatibilityResult result = await controller.CheckCompatibilityAsync(Origin.Startup);
 
             Assert.Equal(expected, result.IncompatibilityReason);
+            Assert.Equal(message == null, result.RequestsEnableHypervisor());
             if (message == null)
             {
                 Assert.Null(result.Message);

@@ -33,6 +33,8 @@ namespace Google.Draroro.Tests
 
         public JsonNode Flags { get; } = Load("flags.json");
 
+        public int ExitCode { get; private set; }
+
         public string Recorded => File.ReadAllText(Path.Combine(AppData, "recorder.log"));
 
         /// <summary>
@@ -88,7 +90,7 @@ namespace Google.Draroro.Tests
 
             arguments.AddRange(args);
             var output = new StringWriter();
-            await Task.Run(() => Program.RunAsync(arguments.ToArray(), new StringReader(input), output));
+            ExitCode = await Task.Run(() => Program.RunAsync(arguments.ToArray(), new StringReader(input), output));
             return output.ToString();
         }
 
