@@ -62,16 +62,17 @@ namespace Google.Play.Games.Observables
 
                 _published = true;
                 followers = _followers.ToArray();
-            }
 
-            if (_name != null)
-            {
-                _log.Info($"{_name} is now {value} ({reason})");
-            }
+                if (_name != null)
+                {
+                    _log.Info($"{_name} is now {value} ({reason})");
+                }
 
-            foreach (Channel<T> follower in followers)
-            {
-                follower.Writer.TryWrite(value);
+                // Written under the lock, so that followers see commits in the order they were made.
+                foreach (Channel<T> follower in followers)
+                {
+                    follower.Writer.TryWrite(value);
+                }
             }
         }
 
