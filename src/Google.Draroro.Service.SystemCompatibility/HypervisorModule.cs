@@ -461,7 +461,7 @@ namespace Google.Draroro.Service.SystemCompatibility
 
         private bool IsGhaxmRegistryOverrideSet()
         {
-            return (int)Utils.RegistryUtils.GetRegistryValue(
+            return (int)RegistryUtils.GetRegistryValue(
                         "SOFTWARE\\Google\\Play Games", "EnableGhaxmOverride", 0,
                         RegistryHive.LocalMachine, RegistryView.Registry64) == 1;
         }
@@ -856,9 +856,7 @@ namespace Google.Draroro.Service.SystemCompatibility
 
         public void LogCompatibilityInfo()
         {
-            CompatibilityStateDetails stateDetails;
-
-            stateDetails = new CompatibilityStateDetails
+            var stateDetails = new CompatibilityStateDetails
             {
                 IncomingHypervisor = ToMetricsHypervisorType(State.IncomingHypervisor),
                 FirstInstalledHypervisor = ToMetricsHypervisorType(State.FirstInstalledHypervisor),
@@ -977,13 +975,12 @@ namespace Google.Draroro.Service.SystemCompatibility
         private bool TrySetAttemptedBiosV12Timestamp(ulong timeStamp) =>
             _mutableStateObservable.Mutate(state =>
             {
-                bool res = false;
                 if (state.AttemptedBiosV12NUnixTimeSec != timeStamp)
                 {
                     state.AttemptedBiosV12NUnixTimeSec = timeStamp;
-                    res = true;
+                    return true;
                 }
-                return res;
+                return false;
             });
 
         private bool TrySetInstallHypervisorExitCode(int value) =>

@@ -169,8 +169,7 @@ namespace Google.Draroro.Service.SystemCompatibility {
                 _analysisLoggingTask = assessmentAndLoggingDetails.LogAnalysisFailureAsync(
                     _analysisLoggingTask, result.IncompatibilityReason);
 
-                SystemIncompatibilityReason incompatibilityReason = result.IncompatibilityReason;
-                _log.Fatal($"launch cannot proceed with reason: {incompatibilityReason}");
+                _log.Fatal($"launch cannot proceed with reason: {result.IncompatibilityReason}");
             }
             return result;
         }
@@ -268,8 +267,8 @@ namespace Google.Draroro.Service.SystemCompatibility {
                 });
             }
 
-            var existingHypervisor = enabledHypervisor?.HypervisorType ?? global::Google.Play.Games.Metrics.HypervisorInvariants.Types.HypervisorType.None;
-            assessment.CurrentOrDesiredHypervisor = existingHypervisor == global::Google.Play.Games.Metrics.HypervisorInvariants.Types.HypervisorType.None
+            var existingHypervisor = enabledHypervisor?.HypervisorType ?? HypervisorInvariants.Types.HypervisorType.None;
+            assessment.CurrentOrDesiredHypervisor = existingHypervisor == HypervisorInvariants.Types.HypervisorType.None
                 ? GetDesiredHypervisor(assessment)
                 : ToCompatibilityHypervisorType(existingHypervisor);
             _log.Info($"existingHypervisor={existingHypervisor}", $"currentOrDesiredHypervisor={assessment.CurrentOrDesiredHypervisor}");
@@ -290,9 +289,9 @@ namespace Google.Draroro.Service.SystemCompatibility {
             return assessmentAndLoggingDetails;
         }
 
-        HypervisorType ToCompatibilityHypervisorType(global::Google.Play.Games.Metrics.HypervisorInvariants.Types.HypervisorType type) => type switch {
-            global::Google.Play.Games.Metrics.HypervisorInvariants.Types.HypervisorType.Ghaxm => HypervisorType.Ghaxm,
-            global::Google.Play.Games.Metrics.HypervisorInvariants.Types.HypervisorType.Whpx => HypervisorType.Whpx,
+        HypervisorType ToCompatibilityHypervisorType(HypervisorInvariants.Types.HypervisorType type) => type switch {
+            HypervisorInvariants.Types.HypervisorType.Ghaxm => HypervisorType.Ghaxm,
+            HypervisorInvariants.Types.HypervisorType.Whpx => HypervisorType.Whpx,
             _ => HypervisorType.None
         };
 
@@ -761,11 +760,10 @@ namespace Google.Draroro.Service.SystemCompatibility {
 
         async Task<RecordDetails> GetRecordDetailsAsync(string compatibilityCheckId,
             SystemCompatibilityAssessment assessment) {
-            var record = new RecordDetails {
+            return new RecordDetails {
                 HwDetails = await HardwareDetailsRetriever.GetHardwareDetailsAsync(_hardwareInfoModule, assessment),
                 SystemCompatibilityDetails = GetSystemCompatibilityDetails(compatibilityCheckId, assessment)
             };
-            return record;
         }
 
         static SystemCompatibilityDetails GetSystemCompatibilityDetails(string compatibilityCheckId,
