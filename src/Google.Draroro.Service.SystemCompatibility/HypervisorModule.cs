@@ -493,8 +493,8 @@ namespace Google.Draroro.Service.SystemCompatibility
 
         public bool IsGhaxmDesired(bool canEnableVirtualization, bool isHyperVRisky)
         {
-            var virtualizationUnavailable = canEnableVirtualization && !isHyperVRisky;
-            return IsGhaxmOffered() && !virtualizationUnavailable;
+            var canSafelyEnableVirtualization = canEnableVirtualization && !isHyperVRisky;
+            return IsGhaxmOffered() && !canSafelyEnableVirtualization;
         }
 
         private bool HaxmOnboardingFlagEnabled()

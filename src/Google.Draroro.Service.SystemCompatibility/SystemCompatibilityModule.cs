@@ -297,9 +297,9 @@ namespace Google.Draroro.Service.SystemCompatibility {
 
         HypervisorType GetDesiredHypervisor(SystemCompatibilityAssessment assessment) {
             bool isHyperVRisky = assessment.VirtualizationAssessment.HyperVEnablingRiskLevel == HyperVRiskLevel.HighRisk;
-            bool isUsingUma = assessment.VirtualizationAssessment.VirtualizationState ==
-                              VirtualizationRiskLevel.High;
-            return _hypervisorController.IsGhaxmDesired(isUsingUma, isHyperVRisky)
+            bool canEnableVirtualization = assessment.VirtualizationAssessment.VirtualizationState ==
+                                           VirtualizationRiskLevel.High;
+            return _hypervisorController.IsGhaxmDesired(canEnableVirtualization, isHyperVRisky)
                 ? HypervisorType.Ghaxm
                 : HypervisorType.Whpx;
         }
